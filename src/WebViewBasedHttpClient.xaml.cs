@@ -84,6 +84,7 @@ namespace LandaVio
             this.WebView.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
             this.WebView.CoreWebView2.WebResourceResponseReceived += CoreWebView2_WebResourceResponseReceived;
             this.WebView.CoreWebView2.BasicAuthenticationRequested += WebView_BasicAuthenticationRequested;
+            this.WebView.CoreWebView2.ClientCertificateRequested += WebView_ClientCertificateRequested;
 
             System.Diagnostics.Trace.WriteLine("Browser initialization completed: "+ this.WebView.CoreWebView2.Environment.BrowserVersionString);
         }

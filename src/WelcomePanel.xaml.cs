@@ -34,6 +34,16 @@ namespace LandaVio
 
             this.InitializeComponent();
 
+            // The support site's view: its creation properties are those of the other views, set
+            // before it initializes, and its new windows are subscribed once, not on every Loaded.
+            this.SupportWebView.CreationProperties = new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties
+            {
+                IsInPrivateModeEnabled = true,
+                UserDataFolder = ((App)Application.Current).EdgeUserDirectory
+            };
+            this.SupportWebView.CoreWebView2InitializationCompleted += (sender, e) => this.SupportWebView.CoreWebView2.NewWindowRequested += this.CoreWebView2_NewWindowRequested;
+            this.SupportWebView.Source = new Uri("https://portal.example");
+
             ((App)Application.Current).Licensing.LicensingStatusChanged += this.Licensing_LicensingStatusChanged;
             // Applies the current license state at once, because the event only reports later
             // changes.
@@ -213,7 +223,7 @@ namespace LandaVio
             }
             else
             {
-                MessageBox.Show("No MAC address is available or not compatible with Unit S and B.", "Create License Request Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show("No MAC address is available or not compatible with Unit S and B.", "Install License Key Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
