@@ -28,13 +28,7 @@ namespace LandaVio
 
         public TabWebView(string? uri = null)
         {
-            // The same creation properties as WebViewBasedHttpClient, so all views share one
-            // browser environment.
-            CreationProperties = new CoreWebView2CreationProperties
-            {
-                IsInPrivateModeEnabled = true,
-                UserDataFolder = ((App)Application.Current).EdgeUserDirectory
-            };
+            CreationProperties = SharedCreationProperties();
             NavigationStarting += TabWebView_NavigationStarting;
             CoreWebView2InitializationCompleted += TabWebView_CoreWebView2InitializationCompleted;
 
@@ -43,6 +37,19 @@ namespace LandaVio
             {
                 Source = new Uri(uri);
             }
+        }
+
+        /// <summary>
+        /// The same creation properties as WebViewBasedHttpClient's, so all views share one browser
+        /// environment.
+        /// </summary>
+        internal static CoreWebView2CreationProperties SharedCreationProperties()
+        {
+            return new CoreWebView2CreationProperties
+            {
+                IsInPrivateModeEnabled = true,
+                UserDataFolder = ((App)Application.Current).EdgeUserDirectory
+            };
         }
 
         private void TabWebView_CoreWebView2InitializationCompleted(object? sender, CoreWebView2InitializationCompletedEventArgs e)

@@ -36,11 +36,7 @@ namespace LandaVio
 
             // The support site's view: its creation properties are those of the other views, set
             // before it initializes, and its new windows are subscribed once, not on every Loaded.
-            this.SupportWebView.CreationProperties = new Microsoft.Web.WebView2.Wpf.CoreWebView2CreationProperties
-            {
-                IsInPrivateModeEnabled = true,
-                UserDataFolder = ((App)Application.Current).EdgeUserDirectory
-            };
+            this.SupportWebView.CreationProperties = TabWebView.SharedCreationProperties();
             this.SupportWebView.CoreWebView2InitializationCompleted += (sender, e) => this.SupportWebView.CoreWebView2.NewWindowRequested += this.CoreWebView2_NewWindowRequested;
             this.SupportWebView.Source = new Uri("https://portal.example");
 
