@@ -25,8 +25,8 @@ namespace LandaVio
 
         /// <summary>
         /// Pending requests keyed by the GUID sent in the X-Request-Id header; an entry stays here
-        /// until a response with that id arrives, and a non-empty map means a navigation is in
-        /// flight.
+        /// until a response with that id arrives or its navigation fails with no response, and a
+        /// non-empty map means a navigation is in flight.
         /// </summary>
         private readonly Dictionary<string, TaskCompletionSource<WebViewResponse>> requestTasks = new Dictionary<string, TaskCompletionSource<WebViewResponse>>();
         /// <summary>
@@ -44,6 +44,11 @@ namespace LandaVio
         /// credentials are supplied only to that host.
         /// </summary>
         private string LastClientCertificateRequestHost = "";
+        /// <summary>
+        /// X-Request-Id of each tagged navigation, keyed by navigation id, so that a navigation
+        /// that fails with no response can complete its request.
+        /// </summary>
+        private readonly Dictionary<ulong, string> navigationRequests = new Dictionary<ulong, string>();
 
         public WebViewBasedHttpClient()
         {
@@ -67,6 +72,7 @@ namespace LandaVio
 
         private void WebView_CoreWebView2InitilizationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs args)
         {
+            if (!args.IsSuccess) { return; }
             this.WebView.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
             this.WebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
             this.WebView.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;
@@ -83,6 +89,8 @@ namespace LandaVio
             this.WebView.CoreWebView2.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
             this.WebView.CoreWebView2.WebResourceRequested += CoreWebView2_WebResourceRequested;
             this.WebView.CoreWebView2.WebResourceResponseReceived += CoreWebView2_WebResourceResponseReceived;
+            this.WebView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
+            this.WebView.CoreWebView2.NavigationCompleted += CoreWebView2_NavigationCompleted;
             this.WebView.CoreWebView2.BasicAuthenticationRequested += WebView_BasicAuthenticationRequested;
             this.WebView.CoreWebView2.ClientCertificateRequested += WebView_ClientCertificateRequested;
 
@@ -99,48 +107,83 @@ namespace LandaVio
             // The wait is taken before the await below, so the continuation must resume on the
             // same thread for ReleaseMutex to be legal.
             this.webViewMutex.WaitOne();
-            // Responses without the header, such as subresources and redirects the page loads
-            // itself, leave the pending maps unchanged.
-            if (e.Request.Headers.Contains("X-Request-Id"))
+            try
             {
-                if (requestTasks.ContainsKey(e.Request.Headers.GetHeader("X-Request-Id")))
+                // Responses without the header, such as subresources and redirects the page loads
+                // itself, leave the pending maps unchanged.
+                if (e.Request.Headers.Contains("X-Request-Id"))
                 {
-                    var content = await e.Response.GetContentAsync();
-                    using (var reader = new StreamReader(content, Encoding.UTF8))
+                    if (requestTasks.ContainsKey(e.Request.Headers.GetHeader("X-Request-Id")))
                     {
-                        var result = reader.ReadToEnd();
-                        var webViewResponse = new WebViewResponse(false, null, e.Response.StatusCode, result);
-
-                        TaskCompletionSource<WebViewResponse> tcs = requestTasks[e.Request.Headers.GetHeader("X-Request-Id")];
-                        if (tcs != null )
+                        var content = await e.Response.GetContentAsync();
+                        using (var reader = new StreamReader(content ?? Stream.Null, Encoding.UTF8))
                         {
-                            tcs.SetResult(webViewResponse);
-                            this.requestTasks.Remove(e.Request.Headers.GetHeader("X-Request-Id"));
-                            // Stops the page from loading further once its response has been
-                            // captured, so the next queued navigation starts on an idle view.
-                            WebView.CoreWebView2.Stop();
+                            var result = reader.ReadToEnd();
+                            var webViewResponse = new WebViewResponse(false, null, e.Response.StatusCode, result);
 
-                            if( this.waitingReqeusts.Count > 0)
+                            TaskCompletionSource<WebViewResponse> tcs = requestTasks[e.Request.Headers.GetHeader("X-Request-Id")];
+                            if (tcs != null )
                             {
-                                var nextRequest = this.waitingReqeusts.First();
-                                this.waitingReqeusts.Remove(nextRequest.Key);
-                                WebView.CoreWebView2.NavigateWithWebResourceRequest(nextRequest.Value);
+                                tcs.SetResult(webViewResponse);
+                                this.requestTasks.Remove(e.Request.Headers.GetHeader("X-Request-Id"));
+                                // Stops the page from loading further once its response has been
+                                // captured, so the next queued navigation starts on an idle view.
+                                WebView.CoreWebView2.Stop();
+
+                                if( this.waitingReqeusts.Count > 0)
+                                {
+                                    var nextRequest = this.waitingReqeusts.First();
+                                    this.waitingReqeusts.Remove(nextRequest.Key);
+                                    WebView.CoreWebView2.NavigateWithWebResourceRequest(nextRequest.Value);
+                                }
                             }
                         }
                     }
                 }
             }
-            this.webViewMutex.ReleaseMutex();
+            finally
+            {
+                this.webViewMutex.ReleaseMutex();
+            }
         }
 
         private void CoreWebView2_WebResourceRequested(object? sender, CoreWebView2WebResourceRequestedEventArgs e)
         {
         }
 
+        private void CoreWebView2_NavigationStarting(object? sender, CoreWebView2NavigationStartingEventArgs e)
+        {
+            if (e.RequestHeaders.Contains("X-Request-Id"))
+            {
+                this.navigationRequests[e.NavigationId] = e.RequestHeaders.GetHeader("X-Request-Id");
+            }
+        }
+
+        /// <summary>
+        /// A tagged navigation that ends with no response at all, such as an unreachable server,
+        /// completes its request as an error and starts the next queued request.
+        /// </summary>
+        private void CoreWebView2_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            this.webViewMutex.WaitOne();
+            if (this.navigationRequests.Remove(e.NavigationId, out var requestId) && !e.IsSuccess && e.HttpStatusCode == 0
+                && this.requestTasks.Remove(requestId, out var tcs))
+            {
+                tcs.SetResult(new WebViewResponse(true, e.WebErrorStatus.ToString(), null, null));
+                if (this.waitingReqeusts.Count > 0)
+                {
+                    var nextRequest = this.waitingReqeusts.First();
+                    this.waitingReqeusts.Remove(nextRequest.Key);
+                    WebView.CoreWebView2.NavigateWithWebResourceRequest(nextRequest.Value);
+                }
+            }
+            this.webViewMutex.ReleaseMutex();
+        }
+
         /// <summary>
         /// Sends one tagged request through the browser, so it carries the browser's cookies and
         /// credentials. If another request is pending, this one is queued and is started later by
-        /// the response handler.
+        /// the response or navigation-completed handler.
         /// </summary>
         public Task<WebViewResponse> Request(string requestUri, string method)
         {

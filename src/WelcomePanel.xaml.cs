@@ -37,7 +37,13 @@ namespace LandaVio
             // The support site's view: its creation properties are those of the other views, set
             // before it initializes, and its new windows are subscribed once, not on every Loaded.
             this.SupportWebView.CreationProperties = TabWebView.SharedCreationProperties();
-            this.SupportWebView.CoreWebView2InitializationCompleted += (sender, e) => this.SupportWebView.CoreWebView2.NewWindowRequested += this.CoreWebView2_NewWindowRequested;
+            this.SupportWebView.CoreWebView2InitializationCompleted += (sender, e) =>
+            {
+                if (e.IsSuccess)
+                {
+                    this.SupportWebView.CoreWebView2.NewWindowRequested += this.CoreWebView2_NewWindowRequested;
+                }
+            };
             this.SupportWebView.Source = new Uri("https://portal.example");
 
             ((App)Application.Current).Licensing.LicensingStatusChanged += this.Licensing_LicensingStatusChanged;
