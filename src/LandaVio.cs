@@ -65,7 +65,7 @@ namespace LandaVio
             var lectureId = Licensing.CurrentLectureId;
             // Throws if Application.Current is not App. A null lectureInfo is what makes the
             // wireless rule below refuse.
-            var lectureInfo = ((App)(Application.Current)).Licensing.GetLectureInfoForId(lectureId);
+            var lectureInfo = ((App)Application.Current).Licensing.GetLectureInfoForId(lectureId);
 
             var interfaces = NetworkInterface.GetAllNetworkInterfaces();
             foreach (var networkInterface in interfaces)
@@ -387,7 +387,7 @@ namespace LandaVio
             // Both ids pass through Guid.ToString(), so they share one lowercase, hyphenated
             // format and compare equal as strings at the profile match; an Id that is not a GUID
             // throws here.
-            network_adapter_id = (new Guid(n.Id)).ToString();
+            network_adapter_id = new Guid(n.Id).ToString();
             dns_suffix = n.GetIPProperties().DnsSuffix;
             is_dns_enabled = n.GetIPProperties().IsDnsEnabled;
 

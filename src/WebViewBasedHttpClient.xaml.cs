@@ -230,7 +230,7 @@ namespace LandaVio
                     // characters of the key, e.g. "00-11-22-33-44-55-" followed by 12 key
                     // characters. The key must be at least 64 characters long because of the
                     // substring on the next line.
-                    String username = licensing.LastMacAddress.Replace(":", "-") + "-" + licensing.LicenseKey.Substring(0, 12); ;
+                    String username = licensing.LastMacAddress.Replace(":", "-") + "-" + licensing.LicenseKey.Substring(0, 12);
                     String password = GetBase64Data(Licensing.GetHash(licensing.LicenseKey.Substring(12, 52), 7426));
                     e.Response.UserName = username;
                     e.Response.Password = password;
