@@ -33,7 +33,7 @@ namespace LandaVio
         /// Requests queued while another is in flight; they are started one at a time as each
         /// response completes.
         /// </summary>
-        private readonly Dictionary<string, CoreWebView2WebResourceRequest> waitingReqeusts = new Dictionary<string, CoreWebView2WebResourceRequest>();
+        private readonly Dictionary<string, CoreWebView2WebResourceRequest> waitingRequests = new Dictionary<string, CoreWebView2WebResourceRequest>();
         /// <summary>
         /// Guards both maps so that queueing in Request and completion in the response handler do
         /// not interleave.
@@ -63,14 +63,14 @@ namespace LandaVio
                 }
             };
             this.Content = WebView;
-            WebView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitilizationCompleted;
+            WebView.CoreWebView2InitializationCompleted += WebView_CoreWebView2InitializationCompleted;
 
             // Initialization runs asynchronously, so CoreWebView2 stays null until the completion
             // handler fires, and Request or WebViewVersion called earlier would throw.
             WebView.EnsureCoreWebView2Async();
         }
 
-        private void WebView_CoreWebView2InitilizationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs args)
+        private void WebView_CoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs args)
         {
             if (!args.IsSuccess) { return; }
             this.WebView.CoreWebView2.Settings.AreBrowserAcceleratorKeysEnabled = false;
@@ -130,10 +130,10 @@ namespace LandaVio
                                 // captured, so the next queued navigation starts on an idle view.
                                 WebView.CoreWebView2.Stop();
 
-                                if( this.waitingReqeusts.Count > 0)
+                                if( this.waitingRequests.Count > 0)
                                 {
-                                    var nextRequest = this.waitingReqeusts.First();
-                                    this.waitingReqeusts.Remove(nextRequest.Key);
+                                    var nextRequest = this.waitingRequests.First();
+                                    this.waitingRequests.Remove(nextRequest.Key);
                                     WebView.CoreWebView2.NavigateWithWebResourceRequest(nextRequest.Value);
                                 }
                             }
@@ -170,10 +170,10 @@ namespace LandaVio
                 && this.requestTasks.Remove(requestId, out var tcs))
             {
                 tcs.SetResult(new WebViewResponse(true, e.WebErrorStatus.ToString(), null, null));
-                if (this.waitingReqeusts.Count > 0)
+                if (this.waitingRequests.Count > 0)
                 {
-                    var nextRequest = this.waitingReqeusts.First();
-                    this.waitingReqeusts.Remove(nextRequest.Key);
+                    var nextRequest = this.waitingRequests.First();
+                    this.waitingRequests.Remove(nextRequest.Key);
                     WebView.CoreWebView2.NavigateWithWebResourceRequest(nextRequest.Value);
                 }
             }
@@ -196,7 +196,7 @@ namespace LandaVio
             var tcs = new TaskCompletionSource<WebViewResponse>();
             if( this.requestTasks.Count > 0)
             {
-                this.waitingReqeusts.Add(requestId, r);
+                this.waitingRequests.Add(requestId, r);
             }
             else
             {

@@ -15,7 +15,7 @@ namespace LandaVio
     {
         public event EventHandler<string> NewTabRequested;
 
-        private System.Windows.Threading.Dispatcher m_guiDispacher;
+        private System.Windows.Threading.Dispatcher m_guiDispatcher;
         private CollectedStatus? LastCollectStatus;
 
         private string? m_lastMACAddress;
@@ -30,7 +30,7 @@ namespace LandaVio
         {
             // Captured on the constructing UI thread so that status updates coming from other
             // threads can be marshalled back to it.
-            this.m_guiDispacher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            this.m_guiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
             this.InitializeComponent();
 
@@ -105,7 +105,7 @@ namespace LandaVio
         /// </summary>
         public void CollectedStatusChanged(object sender, CollectedStatus collected)
         {
-            this.m_guiDispacher.Invoke(() =>
+            this.m_guiDispatcher.Invoke(() =>
             {
                 Licensing licensing = ((App)Application.Current).Licensing;
                 // Update MAC Address
